@@ -66,8 +66,9 @@ internal sealed class SingleInstance : IDisposable
         try
         {
             // Best effort, see ASFW_ANY above. If it doesn't take, nothing is lost - the
-            // activation request still reaches the primary.
-            AllowSetForegroundWindow(ASFW_ANY);
+            // activation request still reaches the primary, and where user32 is absent the call
+            // throws and is skipped.
+            try { AllowSetForegroundWindow(ASFW_ANY); } catch { }
 
             using var client = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
             // Connect throws after 3 s when no primary is listening, and this method then returns

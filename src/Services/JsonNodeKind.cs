@@ -1,0 +1,11 @@
+namespace PelvoTra.Services;
+
+internal enum JsonNodeKind
+{
+    Object,
+    Array,
+    String,
+    Number,
+    Boolean,
+    Null,
+}
