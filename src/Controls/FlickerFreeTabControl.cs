@@ -36,6 +36,10 @@ internal sealed class FlickerFreeTabControl : TabControl
     private const int MK_LBUTTON = 0x0001;
     private const int TCS_FOCUSNEVER = 0x8000;
 
+    // user32 and uxtheme exist only on Windows; elsewhere (Mono) the base TabControl paints and
+    // raises OnDrawItem for each header instead.
+    private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
     private BufferedGraphics? cachedBuffer;
     private Size cachedBufferSize;
     private ScrollButtonPainter? scrollButtons;
@@ -68,13 +72,13 @@ internal sealed class FlickerFreeTabControl : TabControl
     {
         // Returning nonzero tells Windows the background is already erased, so the band is never
         // cleared to the face color before the real paint.
-        if (m.Msg == WM_ERASEBKGND)
+        if (IsWindows && m.Msg == WM_ERASEBKGND)
         {
             m.Result = (IntPtr)1;
             return;
         }
 
-        if (m.Msg == WM_PAINT)
+        if (IsWindows && m.Msg == WM_PAINT)
         {
             var ps = default(PAINTSTRUCT);
             // BeginPaint validates the update region; without the matching EndPaint in the finally
@@ -101,7 +105,7 @@ internal sealed class FlickerFreeTabControl : TabControl
 
         // The arrow control is created lazily, once the tabs overflow;
         // its creation is announced to this control with WM_PARENTNOTIFY.
-        if (m.Msg == WM_PARENTNOTIFY && scrollButtons is null)
+        if (IsWindows && m.Msg == WM_PARENTNOTIFY && scrollButtons is null)
         {
             var button = FindWindowEx(Handle, IntPtr.Zero, "msctls_updown32", null);
             if (button != IntPtr.Zero)
@@ -236,6 +240,22 @@ internal sealed class FlickerFreeTabControl : TabControl
         g.FillRegion(belowBrush, below);
     }
 
+    /// <summary>
+    /// Raised only under Mono: on Windows WM_PAINT is handled above and the native control never
+    /// asks for its items. Mono paints its own background and header frames, then raises this for
+    /// each header in the paint area, the selected one last.
+    /// </summary>
+    protected override void OnDrawItem(DrawItemEventArgs e)
+    {
+        // The selected header's call is the last of its pass, so the whole band is composited
+        // there over whatever the base drew, the held header on top mid-drag. A pass that leaves
+        // the selected header out only draws the headers it was asked for.
+        if (e.Index == SelectedIndex)
+            PaintHeaderStrip(e.Graphics);
+        else if (e.Index >= 0 && e.Index < TabCount)
+            RenderTab?.Invoke(e.Graphics, e.Index, LayOutHeaders()[e.Index]);
+    }
+
     private BufferedGraphics GetBuffer(Graphics g, Rectangle band)
     {
         // The buffer is reused until the band size changes, so a repaint that keeps the same size
@@ -288,7 +308,8 @@ internal sealed class FlickerFreeTabControl : TabControl
 
         // Turn off the visual-style theme, so the themed tab art does not
         // compete with the strip painted here.
-        SetWindowTheme(Handle, "", "");
+        if (IsWindows)
+            SetWindowTheme(Handle, "", "");
     }
 
     // Drag to reorder: while a header is dragged, the pages stay where
@@ -419,7 +440,8 @@ internal sealed class FlickerFreeTabControl : TabControl
         // Freeze painting while the pages shift around: a TabControl repaints
         // every time TabPages are manipulated. Freezing turns the
         // intermediate states into one final repaint.
-        SendMessage(Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
+        if (IsWindows)
+            SendMessage(Handle, WM_SETREDRAW, IntPtr.Zero, IntPtr.Zero);
         SuspendLayout();
 
         try
@@ -441,7 +463,8 @@ internal sealed class FlickerFreeTabControl : TabControl
             ResumeLayout();
             // Redraw is turned back on in the finally block, so an exception cannot leave the
             // control frozen and blank.
-            SendMessage(Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
+            if (IsWindows)
+                SendMessage(Handle, WM_SETREDRAW, (IntPtr)1, IntPtr.Zero);
         }
 
         Invalidate();
