@@ -434,6 +434,12 @@ namespace PelvoTra
             ShowTabSwitcher();
         }
 
+        /// <summary>Mono's Windows Forms lacks Control.DeviceDpi; the DPI the window draws at is the same value for this app, which is not per-monitor aware.</summary>
+        private new int DeviceDpi
+        {
+            get { using var graphics = CreateGraphics(); return (int)graphics.DpiX; }
+        }
+
         private void ShowTabSwitcher()
         {
             // Only one switcher at a time, and none without tabs or while full screen.
