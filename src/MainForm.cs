@@ -1393,6 +1393,9 @@ namespace PelvoTra
             btnDarkMode.CheckedChanged -= BtnDarkMode_CheckedChanged;
             btnDarkMode.Checked = darkMode;
             btnDarkMode.CheckedChanged += BtnDarkMode_CheckedChanged;
+            // Word wrap's handler saves the session too, and would drop it the same way; the
+            // restore below lifts this.
+            sessionSaveSuspended = true;
             btnWordWrap.Checked = wordWrap;
             ApplyDarkMode(darkMode);
 
