@@ -38,6 +38,15 @@ internal sealed class TempFolder : IDisposable
 
 internal static class Ui
 {
+    // MainForm's private handlers, called as its shortcuts, menus and buttons call them.
+    public static object? Call(this MainForm form, string method, params object?[] args) =>
+        typeof(MainForm).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(form, args);
+
+    public static T Field<T>(this MainForm form, string name) =>
+        (T)typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetValue(form)!;
+
     // Lets queued messages (Shown, BeginInvoke, timers due) run.
     public static void Pump(int milliseconds = 100)
     {

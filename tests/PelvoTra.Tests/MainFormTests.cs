@@ -1,0 +1,91 @@
+using System.Text;
+using PelvoTra.Services;
+
+namespace PelvoTra.Tests;
+
+// The jobs MainForm joins together: tabs, saving and the session.
+public sealed class MainFormTests : IDisposable
+{
+    private readonly TempFolder folder = new();
+
+    public void Dispose() => folder.Dispose();
+
+    [Fact]
+    public void UntitledTabsTakeTheLowestFreeNumber()
+    {
+        using var form = folder.StartMainForm();
+        form.Call("NewTab");
+        form.Call("NewTab");
+        var second = form.OpenTabs[1];
+        Assert.Equal(new[] { "Untitled 1", "Untitled 2", "Untitled 3" }, form.OpenTabs.Select(t => t.DisplayName));
+
+        form.Call("CloseTab", second, true);
+        form.Call("NewTab");
+        Assert.Equal(new[] { "Untitled 1", "Untitled 3", "Untitled 2" }, form.OpenTabs.Select(t => t.DisplayName));
+        form.Close();
+    }
+
+    [Fact]
+    public void DirtyTabClosesWithoutAPromptWhenToldNotToAsk()
+    {
+        using var form = folder.StartMainForm();
+        form.Call("NewTab");
+        var tab = form.OpenTabs[1];
+        tab.Editor.Text = "unsaved";
+        Assert.True(tab.IsDirty);
+
+        Assert.True((bool)form.Call("CloseTab", tab, false)!);
+        Assert.DoesNotContain(tab, form.OpenTabs);
+        Assert.True(tab.Editor.IsDisposed);
+        form.Close();
+    }
+
+    [Fact]
+    public void SaveWritesTheFileBackInItsOwnEncoding()
+    {
+        string path = Path.Combine(folder.Root, "be.txt");
+        File.WriteAllBytes(path, new byte[] { 0xFE, 0xFF }.Concat(Encoding.BigEndianUnicode.GetBytes("Grüße\r\n")).ToArray());
+        using var form = folder.StartMainForm(path);
+        var tab = form.OpenTabs.Single();
+        Assert.Equal(FileEncoding.Utf16Be, tab.Encoding);
+
+        tab.Editor.Text += "mehr";
+        Assert.True(form.SaveTab(tab));
+
+        Assert.False(tab.IsDirty);
+        Assert.Equal(new byte[] { 0xFE, 0xFF }.Concat(Encoding.BigEndianUnicode.GetBytes("Grüße\r\nmehr")), File.ReadAllBytes(path));
+        form.Close();
+    }
+
+    [Fact]
+    public void NextStartBringsBackTheSessionAndUnsavedEditsFromTheirBackup()
+    {
+        string first = folder.WriteFile("first.txt", "one\ntwo\n");
+        string second = folder.WriteFile("second.txt", "2");
+        using (var form = folder.StartMainForm(first, second))
+        {
+            var tab = form.OpenTabs[0];
+            tab.Editor.Text = "one\ntwo\nthree\n";
+            tab.Editor.GotoPosition(5);
+            tab.Editor.Zoom = 3;
+            form.Field<ToolStripButton>("btnWordWrap").Checked = true;
+            form.Field<ToolStripButton>("btnDarkMode").Checked = true;
+            form.Call("SelectTabByIndex", 1);
+            form.Close();
+        }
+
+        using var restored = folder.StartMainForm();
+        Assert.Equal(new[] { first, second }, restored.OpenTabs.Select(t => t.FilePath));
+        var edited = restored.OpenTabs[0];
+        Assert.Equal("one\ntwo\nthree\n", edited.Editor.Text);
+        Assert.True(edited.IsDirty);
+        Assert.Equal("one\ntwo\n", File.ReadAllText(first));
+        Assert.Equal(5, edited.Editor.CurrentPosition);
+        Assert.Equal(3, edited.Editor.Zoom);
+        Assert.Equal(ScintillaNET.Eol.Lf, edited.Editor.EolMode);
+        Assert.Equal(ScintillaNET.WrapMode.Word, edited.Editor.WrapMode);
+        Assert.True(restored.Field<ToolStripButton>("btnDarkMode").Checked);
+        Assert.Equal(1, ((TabControl)edited.TabPage.Parent!).SelectedIndex);
+        restored.Close();
+    }
+}
