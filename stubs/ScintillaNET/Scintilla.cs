@@ -67,6 +67,7 @@ public partial class Scintilla : TextBox
         ScrollBars = ScrollBars.Both;
         MaxLength = int.MaxValue; // the TextBox default of 32767 would cut documents short
         HideSelection = false;    // find results stay visible while the find bar has focus
+        ContextMenu = null;       // drops Mono's own edit menu, which would bypass the undo history
         Styles = new StyleCollection(ApplyDefaultStyle);
         Lines = new LineCollection(this);
         ready = true;
