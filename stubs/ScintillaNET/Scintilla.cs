@@ -111,10 +111,7 @@ public partial class Scintilla : TextBox
     /// <summary>Replaces the whole document by changing only the span that differs.</summary>
     private void ReplaceAll(string value)
     {
-        int prefix = 0, limit = Math.Min(text.Length, value.Length);
-        while (prefix < limit && text[prefix] == value[prefix]) prefix++;
-        int suffix = 0;
-        while (suffix < limit - prefix && text[text.Length - 1 - suffix] == value[value.Length - 1 - suffix]) suffix++;
+        var (prefix, suffix) = CommonEnds(text, value);
         ReplaceRange(prefix, text.Length - suffix, value.Substring(prefix, value.Length - suffix - prefix));
     }
 
@@ -196,11 +193,18 @@ public partial class Scintilla : TextBox
         EnsureLines();
         string expected = ToViewText(text), shown = base.Text;
         if (expected == shown) return;
-        int prefix = 0, limit = Math.Min(expected.Length, shown.Length);
-        while (prefix < limit && expected[prefix] == shown[prefix]) prefix++;
-        int suffix = 0;
-        while (suffix < limit - prefix && expected[expected.Length - 1 - suffix] == shown[shown.Length - 1 - suffix]) suffix++;
+        var (prefix, suffix) = CommonEnds(expected, shown);
         ReplaceView(prefix, shown.Length - suffix - prefix, expected.Substring(prefix, expected.Length - suffix - prefix));
+    }
+
+    // How many chars the two texts share at their start, and then at their end.
+    private static (int Prefix, int Suffix) CommonEnds(string a, string b)
+    {
+        int prefix = 0, limit = Math.Min(a.Length, b.Length);
+        while (prefix < limit && a[prefix] == b[prefix]) prefix++;
+        int suffix = 0;
+        while (suffix < limit - prefix && a[a.Length - 1 - suffix] == b[b.Length - 1 - suffix]) suffix++;
+        return (prefix, suffix);
     }
 
     private static string ToViewText(string value) => value.Replace("\r\n", "\n").Replace('\r', '\n');
@@ -215,10 +219,7 @@ public partial class Scintilla : TextBox
         EnsureLines();
         string expected = ToViewText(text), shown = base.Text;
         if (expected == shown) return;
-        int prefix = 0, limit = Math.Min(expected.Length, shown.Length);
-        while (prefix < limit && expected[prefix] == shown[prefix]) prefix++;
-        int suffix = 0;
-        while (suffix < limit - prefix && expected[expected.Length - 1 - suffix] == shown[shown.Length - 1 - suffix]) suffix++;
+        var (prefix, suffix) = CommonEnds(expected, shown);
         int start = FromView(prefix), end = FromView(expected.Length - suffix);
         string inserted = shown.Substring(prefix, shown.Length - suffix - prefix).Replace("\n", EolString);
 
