@@ -68,14 +68,15 @@ internal sealed class TabList
         tab.ReloadDebounceTimer?.Dispose();
         tab.ReloadDebounceTimer = null;
 
+        // The neighbour that takes the closed tab's place is shown next, or the new last tab,
+        // rather than wherever the tab control would jump. It is selected before the removal:
+        // Mono neither shows another page nor raises SelectedIndexChanged when the selected one goes.
+        if (wasActive && Count > 1)
+            tabControl.SelectedIndex = index + 1 < Count ? index + 1 : index - 1;
+
         tabControl.TabPages.Remove(tab.TabPage);
         // Disposing the page disposes what it holds: the container and the editor in it.
         tab.TabPage.Dispose();
-
-        // The neighbour that took the closed tab's place is shown next, or the new last tab,
-        // rather than wherever the tab control would jump.
-        if (wasActive && index >= 0 && Count > 0)
-            tabControl.SelectedIndex = Math.Min(index, Count - 1);
     }
 
     internal void Move(int from, int to)

@@ -41,6 +41,20 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void ClosingTheSelectedTabShowsTheNeighbourThatTakesItsPlace()
+    {
+        using var form = folder.StartMainForm(folder.WriteFile("a.txt", "a"), folder.WriteFile("b.txt", "b"), folder.WriteFile("c.txt", "c"));
+        form.Call("SelectTabByIndex", 1);
+        form.Call("CloseTab", form.OpenTabs[1], true);
+
+        var third = form.OpenTabs[1];
+        Assert.Equal("c.txt - PelvoTra", form.Text);
+        Assert.True(third.TabPage.Visible);
+        Assert.Same(third.Editor, form.ActiveControl);
+        form.Close();
+    }
+
+    [Fact]
     public void SaveWritesTheFileBackInItsOwnEncoding()
     {
         string path = Path.Combine(folder.Root, "be.txt");
