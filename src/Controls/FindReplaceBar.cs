@@ -230,13 +230,13 @@ internal sealed class FindReplaceBar : UserControl
 
     private void TxtFind_KeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.KeyCode is not (Keys.Enter or Keys.Down or Keys.Up))
+        if (e.KeyCode != Keys.Enter)
             return;
 
-        // Stops Enter or the arrow key from being processed further by the single-line box once it has been
+        // Stops the Enter key from being processed further by the single-line box once it has been
         // turned into a navigation request.
         e.SuppressKeyPress = true;
-        if (e.KeyCode == Keys.Up || (e.KeyCode == Keys.Enter && e.Shift))
+        if (e.Shift)
             PrevRequested?.Invoke(this, EventArgs.Empty);
         else
             NextRequested?.Invoke(this, EventArgs.Empty);
