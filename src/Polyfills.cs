@@ -14,7 +14,7 @@ internal static class FrameworkExtensions
 {
     extension(Environment)
     {
-        public static long TickCount64 => Environment.TickCount & uint.MaxValue;
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
     }
 
     extension(TextBox box)
