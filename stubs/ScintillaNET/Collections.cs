@@ -81,7 +81,7 @@ public sealed class Margin
 
 public sealed class MarginCollection
 {
-    private readonly Margin[] margins = [new() { Type = MarginType.Number }, new(), new(), new(), new()];
+    private readonly Margin[] margins = [new(), new(), new(), new(), new()];
 
     public int Count => margins.Length;
     public Margin this[int index] => margins[index];

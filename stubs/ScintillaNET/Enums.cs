@@ -20,7 +20,6 @@ public enum WrapMode
 [Flags]
 public enum SearchFlags
 {
-    None = 0,
     MatchCase = 1,
     WholeWord = 2,
     Regex = 4,
@@ -38,13 +37,10 @@ public enum Status
 public enum BorderStyle
 {
     None,
-    FixedSingle,
-    Fixed3D,
 }
 
 public enum Technology
 {
-    Default,
     DirectWrite,
 }
 
@@ -56,7 +52,6 @@ public enum WrapVisualFlags
 
 public enum WrapIndentMode
 {
-    Fixed,
     Same,
 }
 
@@ -67,19 +62,13 @@ public enum Layer
 
 public enum MarginType
 {
-    Symbol,
     Number,
 }
 
 public enum IndicatorStyle
 {
-    Plain,
     StraightBox,
 }
 
-/// <summary>Arguments of the Insert and Delete events: where the change happened and the text it added or removed.</summary>
-public sealed class ModificationEventArgs(int position, string text) : EventArgs
-{
-    public int Position { get; } = position;
-    public string Text { get; } = text;
-}
+/// <summary>Arguments of the Insert and Delete events, which PelvoTra's handlers do not read.</summary>
+public sealed class ModificationEventArgs : EventArgs;

@@ -152,8 +152,8 @@ public partial class Scintilla : TextBox
         ShowSelection();
         version++;
 
-        if (removed.Length > 0) Delete?.Invoke(this, new ModificationEventArgs(start, removed));
-        if (insert.Length > 0) Insert?.Invoke(this, new ModificationEventArgs(start, insert));
+        if (removed.Length > 0) Delete?.Invoke(this, new ModificationEventArgs());
+        if (insert.Length > 0) Insert?.Invoke(this, new ModificationEventArgs());
         if (!undoing) RaiseSavePointEvents();
         NotifyUpdateUI();
 
@@ -327,7 +327,6 @@ public partial class Scintilla : TextBox
             SyncSelectionFromView();
             return Math.Min(anchor, caret);
         }
-        set => SetSelection(value, Math.Max(value, SelectionEnd));
     }
 
     public int SelectionEnd
@@ -337,10 +336,9 @@ public partial class Scintilla : TextBox
             SyncSelectionFromView();
             return Math.Max(anchor, caret);
         }
-        set => SetSelection(Math.Min(SelectionStart, value), value);
     }
 
-    /// <summary>The caret; setting it keeps the anchor, so the selection grows or shrinks.</summary>
+    /// <summary>The caret, the end of the selection that moves.</summary>
     public int CurrentPosition
     {
         get
@@ -348,7 +346,6 @@ public partial class Scintilla : TextBox
             SyncSelectionFromView();
             return caret;
         }
-        set => SetSelection(anchor, value);
     }
 
     public void SetSelection(int anchor, int caret)
