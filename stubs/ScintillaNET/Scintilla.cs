@@ -96,14 +96,10 @@ public partial class Scintilla : TextBox
     /// <summary>The line ending that Enter inserts and pasted text gets.</summary>
     public Eol EolMode { get; set; } = Eol.Crlf;
 
-    private string EolString => EolMode switch { Eol.Cr => "\r", Eol.Lf => "\n", _ => "\r\n" };
+    private static string EolString(Eol eol) => eol switch { Eol.Cr => "\r", Eol.Lf => "\n", _ => "\r\n" };
 
     /// <summary>Rewrites every line ending in the document to the given one, as one undo step.</summary>
-    public void ConvertEols(Eol eol)
-    {
-        string ending = eol switch { Eol.Cr => "\r", Eol.Lf => "\n", _ => "\r\n" };
-        ReplaceAll(ConvertEndings(text, ending));
-    }
+    public void ConvertEols(Eol eol) => ReplaceAll(ConvertEndings(text, EolString(eol)));
 
     private static string ConvertEndings(string value, string ending) =>
         System.Text.RegularExpressions.Regex.Replace(value, "\r\n|\r|\n", ending);
@@ -221,7 +217,7 @@ public partial class Scintilla : TextBox
         if (expected == shown) return;
         var (prefix, suffix) = CommonEnds(expected, shown);
         int start = FromView(prefix), end = FromView(expected.Length - suffix);
-        string inserted = shown.Substring(prefix, shown.Length - suffix - prefix).Replace("\n", EolString);
+        string inserted = shown.Substring(prefix, shown.Length - suffix - prefix).Replace("\n", EolString(EolMode));
 
         viewStale = true; // the view already shows the edit
         ReplaceRange(start, end, inserted);
@@ -472,7 +468,7 @@ public partial class Scintilla : TextBox
     {
         if (!CanPaste) return;
         string pasted = Clipboard.GetText();
-        TypeText(PasteConvertEndings ? ConvertEndings(pasted, EolString) : pasted);
+        TypeText(PasteConvertEndings ? ConvertEndings(pasted, EolString(EolMode)) : pasted);
     }
 
     public bool CanPaste => !ReadOnly && Clipboard.ContainsText();
@@ -523,7 +519,7 @@ public partial class Scintilla : TextBox
         int line = CurrentLine;
         int start = lineStarts[line];
         int contentEnd = start + LineContentLength(line);
-        string ending = contentEnd < LineEnd(line) ? text.Substring(contentEnd, LineEnd(line) - contentEnd) : EolString;
+        string ending = contentEnd < LineEnd(line) ? text.Substring(contentEnd, LineEnd(line) - contentEnd) : EolString(EolMode);
         ReplaceRange(contentEnd, contentEnd, ending + text.Substring(start, contentEnd - start));
     }
 
@@ -549,7 +545,7 @@ public partial class Scintilla : TextBox
         Keys.Control | Keys.V or Keys.Shift | Keys.Insert => Paste,
         Keys.Control | Keys.A => SelectAll,
         Keys.Control | Keys.D => DuplicateLine,
-        Keys.Enter or Keys.Shift | Keys.Enter => () => TypeText(EolString),
+        Keys.Enter or Keys.Shift | Keys.Enter => () => TypeText(EolString(EolMode)),
         Keys.Tab => () => TypeText(UseTabs ? "\t" : new string(' ', IndentSize - GetColumn(SelectionStart) % IndentSize)),
         Keys.Back or Keys.Shift | Keys.Back => DeleteBack,
         Keys.Delete => DeleteForward,
