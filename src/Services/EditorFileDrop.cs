@@ -1,9 +1,7 @@
 namespace PelvoTra.Services;
 
-/// <summary>
-/// Files dropped onto an editor are opened, not pasted: the editor covers most of the window,
-/// so the window's own drop target would rarely see them.
-/// </summary>
+// Files dropped onto an editor are opened, not pasted: the editor covers most of the window,
+// so the window's own drop target would rarely see them.
 internal static class EditorFileDrop
 {
     internal static void Attach(ScintillaNET.Scintilla editor, Action<string[]> onFiles)
