@@ -156,7 +156,6 @@ public partial class Scintilla
 
     public new BorderStyle BorderStyle
     {
-        get => (BorderStyle)base.BorderStyle;
         set => base.BorderStyle = (System.Windows.Forms.BorderStyle)value;
     }
 
