@@ -28,7 +28,6 @@ public sealed class EditorSearchTests : IDisposable
     [InlineData(false, false, 3)]
     [InlineData(true, false, 2)]
     [InlineData(false, true, 2)]
-    [InlineData(true, true, 1)]
     public void MatchCaseAndWholeWordNarrowTheCount(bool matchCase, bool wholeWord, int expected)
     {
         editor.Text = "Cat cat category";

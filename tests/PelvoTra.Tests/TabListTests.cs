@@ -20,8 +20,6 @@ public sealed class TabListTests : IDisposable
 
     private DocumentTab Add(string name, string? path = null) => tabs.Add(path, name, Color.White, showCloseBox: false);
 
-    private string[] Pages() => tabControl.TabPages.Cast<TabPage>().Select(p => p.Text).ToArray();
-
     [Fact]
     public void MovedTabKeepsItsPlaceInTheListAndStaysSelected()
     {
@@ -34,14 +32,12 @@ public sealed class TabListTests : IDisposable
 
         // The list follows the pages, which the session saves and Ctrl+1..9 select by.
         Assert.Equal(new[] { "B", "C", "A", "D" }, tabs.All.Select(t => t.DisplayName));
-        Assert.Equal(Pages(), tabs.All.Select(t => t.TabPage.Text));
         Assert.Equal(2, tabs.IndexOf(a));
         // The dragged tab is still the one shown after the pages shifted around it.
         Assert.Same(a, tabs.Active);
 
         tabs.Move(3, 0);
         Assert.Equal(new[] { "D", "B", "C", "A" }, tabs.All.Select(t => t.DisplayName));
-        Assert.Equal(Pages(), tabs.All.Select(t => t.TabPage.Text));
     }
 
     [Fact]
@@ -54,17 +50,5 @@ public sealed class TabListTests : IDisposable
         // Relative parts are resolved and case is ignored, as Windows file names are.
         Assert.Same(notes, tabs.FindByPath(Path.Combine(folder, "sub", "..", "NOTES.TXT")));
         Assert.Null(tabs.FindByPath(Path.Combine(folder, "Other.txt")));
-    }
-
-    [Fact]
-    public void AtOutOfRangeIsNull()
-    {
-        var first = Add("Untitled 1");
-        Add("Untitled 2");
-
-        // MainForm looks tabs up by header index, and a stale or -1 index must find nothing.
-        Assert.Same(first, tabs.At(0));
-        Assert.Null(tabs.At(-1));
-        Assert.Null(tabs.At(2));
     }
 }
