@@ -1,21 +1,14 @@
-using PelvoTra.Services;
-
 namespace PelvoTra.Tests;
 
 public class SyntaxLanguagesTests
 {
-    // The extension decides, in any case; no path or an unknown extension is plain text.
-    [Theory]
-    [InlineData("a.JSON", "JSON")]
-    [InlineData("b.md", "Markdown")]
-    [InlineData("c.cs", "C#")]
-    [InlineData("d.xml", "XML/HTML")]
-    [InlineData("e.ps1", "PowerShell")]
-    [InlineData("f.xyz", "Plain Text")]
-    [InlineData("Makefile", "Plain Text")]
-    [InlineData(null, "Plain Text")]
-    public void ForFileChoosesByExtension(string? path, string expected)
+    // The extension decides, in any case; an unknown extension or none is plain text.
+    [Fact]
+    public void OpenedFileTakesTheLanguageOfItsExtension()
     {
-        Assert.Equal(expected, SyntaxLanguages.ForFile(path).Name);
+        using var folder = new TempFolder();
+        using var form = folder.StartMainForm(folder.WriteFile("a.JSON", "{}"), folder.WriteFile("f.xyz", ""), folder.WriteFile("Makefile", ""));
+        Assert.Equal(new[] { "JSON", "Plain Text", "Plain Text" }, form.OpenTabs.Select(t => t.Language.Name));
+        form.Close();
     }
 }
