@@ -1,4 +1,3 @@
-using PelvoTra.Controls;
 using PelvoTra.Services;
 
 namespace PelvoTra.Tests;
@@ -31,7 +30,7 @@ public sealed class JsonTreeTests
     }
 
     [Fact]
-    public void ChoosingARowSelectsItsTextInTheEditorAfterNonAsciiText()
+    public void TreeToggledFromTheViewMenuSelectsARowsTextAfterNonAsciiTextAndClosesAgain()
     {
         using var folder = new TempFolder();
         using var form = folder.StartMainForm();
@@ -39,7 +38,7 @@ public sealed class JsonTreeTests
         const string text = "{\"name\": \"Zoë Ünal\",\n \"city\": \"Köln\"}";
         tab.Editor.Text = text;
 
-        new JsonTreeController().Show(tab, darkMode: false);
+        form.Call("ToggleJsonTree");
         var tree = tab.JsonTree!.Controls.OfType<TreeView>().Single();
         var city = tree.Nodes[0].Nodes[1];
         Assert.Equal("city: \"Köln\"", city.Text);
@@ -47,6 +46,9 @@ public sealed class JsonTreeTests
         tree.SelectedNode = city;
         Assert.Equal(text.IndexOf("\"city\""), tab.Editor.SelectionStart);
         Assert.Equal(text.Length - 1, tab.Editor.SelectionEnd);
+
+        form.Call("ToggleJsonTree");
+        Assert.False(tab.JsonTree.Visible);
         form.Close();
     }
 }
