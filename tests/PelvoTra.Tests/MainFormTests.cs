@@ -88,4 +88,45 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal(1, ((TabControl)edited.TabPage.Parent!).SelectedIndex);
         restored.Close();
     }
+
+    [Fact]
+    public void ReopenClosedTabBringsBackTheLastClosedFirst()
+    {
+        string a = folder.WriteFile("a.txt", "a"), b = folder.WriteFile("b.txt", "b");
+        using var form = folder.StartMainForm(a, b);
+        form.Call("CloseTab", form.OpenTabs[0], true);
+        form.Call("CloseTab", form.OpenTabs[0], true);
+
+        form.Call("ReopenClosedTab");
+        Assert.Equal(new[] { b }, form.OpenTabs.Select(t => t.FilePath));
+        form.Call("ReopenClosedTab");
+        Assert.Equal(new[] { b, a }, form.OpenTabs.Select(t => t.FilePath));
+        form.Close();
+    }
+
+    [Fact]
+    public void SaveAllWritesEveryDirtyTabWithAFile()
+    {
+        string a = folder.WriteFile("a.txt", "a"), b = folder.WriteFile("b.txt", "b");
+        using var form = folder.StartMainForm(a, b);
+        foreach (var tab in form.OpenTabs)
+            tab.Editor.Text += "!";
+
+        form.Call("SaveAll");
+        Assert.Equal(new[] { "a!", "b!" }, new[] { a, b }.Select(File.ReadAllText));
+        Assert.DoesNotContain(form.OpenTabs, t => t.IsDirty);
+        form.Close();
+    }
+
+    [Fact]
+    public void CloseOthersLeavesOnlyTheChosenTab()
+    {
+        using var form = folder.StartMainForm(folder.WriteFile("a.txt", "a"), folder.WriteFile("b.txt", "b"), folder.WriteFile("c.txt", "c"));
+        var chosen = form.OpenTabs[1];
+        form.Set("contextMenuTargetTab", chosen);
+
+        form.Field<ToolStripMenuItem>("menuCloseOthers").PerformClick();
+        Assert.Same(chosen, form.OpenTabs.Single());
+        form.Close();
+    }
 }

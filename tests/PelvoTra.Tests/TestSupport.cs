@@ -47,6 +47,10 @@ internal static class Ui
         (T)typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .GetValue(form)!;
 
+    public static void Set(this MainForm form, string name, object? value) =>
+        typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(form, value);
+
     // Lets queued messages (Shown, BeginInvoke, timers due) run.
     public static void Pump(int milliseconds = 100)
     {
