@@ -129,4 +129,37 @@ public sealed class MainFormTests : IDisposable
         Assert.Same(chosen, form.OpenTabs.Single());
         form.Close();
     }
+
+    [Fact]
+    public void ChosenLineEndingAndEncodingAreWhatSaveWrites()
+    {
+        string path = folder.WriteFile("a.txt", "one\ntwo");
+        using var form = folder.StartMainForm(path);
+        void Choose(string dropDown, object value) =>
+            form.Field<ToolStripDropDownButton>(dropDown).DropDownItems.Cast<ToolStripItem>().Single(i => Equals(i.Tag, value)).PerformClick();
+
+        Choose("ddLineEnding", LineEnding.CrLf);
+        Choose("ddEncoding", FileEncoding.Utf16Le);
+        Assert.True(form.SaveTab(form.OpenTabs.Single()));
+        Assert.Equal(new byte[] { 0xFF, 0xFE }.Concat(Encoding.Unicode.GetBytes("one\r\ntwo")), File.ReadAllBytes(path));
+        form.Close();
+    }
+
+    [Fact]
+    public void StatusBarFollowsTheCaretAndNamesTheTabsValues()
+    {
+        string path = Path.Combine(folder.Root, "a.json");
+        File.WriteAllBytes(path, new byte[] { 0xFF, 0xFE }.Concat(Encoding.Unicode.GetBytes("{\r\n\"ab\": 1}")).ToArray());
+        using var form = folder.StartMainForm(path);
+        var editor = form.OpenTabs.Single().Editor;
+        var position = form.Field<ToolStripStatusLabel>("lblPosition");
+
+        editor.GotoPosition(5);
+        Assert.Equal("Ln 2, Col 3", position.Text);
+        editor.SetSelection(3, 5);
+        Assert.Equal("Ln 2, Col 3  (2 selected)", position.Text);
+        Assert.Equal(new[] { "JSON", "UTF-16 LE", "CRLF" },
+            new[] { "ddLanguage", "ddEncoding", "ddLineEnding" }.Select(n => form.Field<ToolStripDropDownButton>(n).Text));
+        form.Close();
+    }
 }
