@@ -146,6 +146,20 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void CleanTabFollowsItsFileWhenAnotherProgramRewritesIt()
+    {
+        string path = folder.WriteFile("a.txt", "old");
+        using var form = folder.StartMainForm(path);
+        var tab = form.OpenTabs.Single();
+
+        File.WriteAllText(path, "new text");
+        Ui.PumpUntil(() => tab.Editor.Text == "new text");
+        Assert.Equal("new text", tab.Editor.Text);
+        Assert.False(tab.IsDirty);
+        form.Close();
+    }
+
+    [Fact]
     public void StatusBarFollowsTheCaretAndNamesTheTabsValues()
     {
         string path = Path.Combine(folder.Root, "a.json");

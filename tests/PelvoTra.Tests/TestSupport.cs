@@ -61,4 +61,12 @@ internal static class Ui
             Thread.Sleep(5);
         } while (DateTime.UtcNow < until);
     }
+
+    // Pumps until done() holds, for at most the given time (watchers and timers run meanwhile).
+    public static void PumpUntil(Func<bool> done, int milliseconds = 5000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        while (!done() && DateTime.UtcNow < until)
+            Pump(20);
+    }
 }
