@@ -160,6 +160,27 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void FullScreenHidesTheChromeAndTheSecondToggleBringsItBackAsItWas()
+    {
+        using var form = folder.StartMainForm();
+        var tab = form.OpenTabs.Single();
+        var chrome = new[] { "menuStrip", "toolStrip", "tabControl", "statusStrip" }.Select(form.Field<Control>).ToList();
+        var toggle = form.Field<ToolStripMenuItem>("viewMenu").DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "&Full Screen");
+        var before = (form.FormBorderStyle, form.Bounds);
+
+        toggle.PerformClick();
+        Assert.All(chrome, c => Assert.False(c.Visible));
+        Assert.Equal(FormBorderStyle.None, form.FormBorderStyle);
+        Assert.Same(form, tab.Container.Parent);
+
+        toggle.PerformClick();
+        Assert.All(chrome, c => Assert.True(c.Visible));
+        Assert.Equal(before, (form.FormBorderStyle, form.Bounds));
+        Assert.Same(tab.TabPage, tab.Container.Parent);
+        form.Close();
+    }
+
+    [Fact]
     public void StatusBarFollowsTheCaretAndNamesTheTabsValues()
     {
         string path = Path.Combine(folder.Root, "a.json");
