@@ -47,6 +47,10 @@ internal static class Ui
         (T)typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .GetValue(form)!;
 
+    public static void Set(this MainForm form, string name, object? value) =>
+        typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(form, value);
+
     // Lets queued messages (Shown, BeginInvoke, timers due) run.
     public static void Pump(int milliseconds = 100)
     {
@@ -56,5 +60,13 @@ internal static class Ui
             Application.DoEvents();
             Thread.Sleep(5);
         } while (DateTime.UtcNow < until);
+    }
+
+    // Pumps until done() holds, for at most the given time (watchers and timers run meanwhile).
+    public static void PumpUntil(Func<bool> done, int milliseconds = 5000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+        while (!done() && DateTime.UtcNow < until)
+            Pump(20);
     }
 }
