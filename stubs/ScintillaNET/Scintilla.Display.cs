@@ -57,6 +57,11 @@ public partial class Scintilla
         fittingHeight = true;
         try { base.OnHandleCreated(e); }
         finally { fittingHeight = false; }
+        if (pendingFirstVisibleLine is int line)
+        {
+            pendingFirstVisibleLine = null;
+            FirstVisibleLine = line;
+        }
     }
 
     protected override void SetBoundsCore(int x, int y, int width, int height, BoundsSpecified specified)
@@ -120,12 +125,16 @@ public partial class Scintilla
         ScrollBars = wrap ? ScrollBars.Vertical : ScrollBars.Both;
     }
 
+    // Set before the editor is first shown: kept, and scrolled to once its handle is created.
+    private int? pendingFirstVisibleLine;
+
     /// <summary>The document line at the top of the view.</summary>
     public int FirstVisibleLine
     {
         get
         {
-            if (!IsHandleCreated || Lines.Count == 1) return 0;
+            if (!IsHandleCreated) return pendingFirstVisibleLine ?? 0;
+            if (Lines.Count == 1) return 0;
             // How far the view is scrolled, from where the first character is drawn (Mono gives the
             // scroll offset with the opposite sign to Windows, hence the Abs).
             int offset = Math.Abs(GetPositionFromCharIndex(0).Y - 1);
@@ -135,7 +144,8 @@ public partial class Scintilla
         }
         set
         {
-            if (!IsHandleCreated || batchDepth > 0 || viewStale) return;
+            if (!IsHandleCreated) { pendingFirstVisibleLine = value; return; }
+            if (batchDepth > 0 || viewStale) return;
             // The TextBox scrolls only as far as needed to show its caret: showing the end first
             // and then the line's start leaves that line at the top. The selection is then put back.
             int line = Math.Clamp(value, 0, LineCount - 1);
