@@ -1823,7 +1823,7 @@ namespace PelvoTra
             var reloadItem = AddMenuItem(fileMenu, "&Reload from Disk", "", () =>
             {
                 if (tabs.Active is { } tab && ConfirmDiscard(tab, "Reload"))
-                    ReloadFromDisk(tab);
+                    ReloadFromDiskOrSayWhyNot(tab);
             });
             fileMenu.DropDownItems.Add(new ToolStripSeparator());
             var explorerItem = AddMenuItem(fileMenu, "Show in &Explorer", "", () =>
