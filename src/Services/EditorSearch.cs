@@ -34,7 +34,7 @@ internal static class EditorSearch
         // search's failure.
         editor.Status = ScintillaNET.Status.Ok;
         int position = editor.SearchInTarget(query.Text);
-        if (position < 0 && editor.Status == ScintillaNET.Status.RegexValidationError)
+        if (position < 0 && editor.Status == ScintillaNET.Status.WarnRegex)
         {
             // Clear the warning so it does not linger into later searches.
             editor.Status = ScintillaNET.Status.Ok;

@@ -31,7 +31,7 @@ public enum Status
 {
     Ok,
     /// <summary>The last SearchInTarget had a regex pattern that does not compile.</summary>
-    RegexValidationError,
+    WarnRegex,
 }
 
 public enum BorderStyle
